@@ -6,10 +6,9 @@
  * MQTT_MessageReceive to the event bus and to OnKReveiveEvent. MQTT_Publish sends on the shared
  * channel; when a send fails it closes the connection, reconnects and sends once more. Shutdown,
  * blocking, unblocking and callback errors go to OnKErrorEvent and the error log, and a shutdown
- * also triggers a reconnect.
+ * that the broker or the network causes also triggers a reconnect.
  */
 using MQTTnet;
-using MQTTnet.Client;
 using System;
 using RabbitMQ.Client;
 using System.Reflection;
@@ -380,12 +379,14 @@ namespace Us.Core.Ext.MQTT
 
         /// <summary>
         /// Runs inside the connection's shutdown event, so the one-second sleep and the whole
-        /// reconnect happen there before it returns.
+        /// reconnect happen there before it returns. A close that this class started itself is
+        /// only reported: MQTT_Close_ClearAndConn reconnects after it.
         /// </summary>
         public void MQTT_ConnectionShutdown(object sender, ShutdownEventArgs e)
         {
             Thread.Sleep(1000);
             UsK_MQTT_Error_Back(UsK_MQTT_Error_Type.MQTT_Error_Type_ConnectionShutdown, e);
+            if (e.Initiator == ShutdownInitiator.Application) return;
             MQTT_Close_ClearAndConn();
         }
 

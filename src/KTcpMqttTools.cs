@@ -9,7 +9,6 @@
 using Us.Core.FrameWork.Utils;
 using Us.Standard.UsTools;
 using MQTTnet;
-using MQTTnet.Client;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -54,13 +53,13 @@ namespace Us.Core.Ext.MQTT
         public async Task<APIResult> ConnWebServer()
         {
             APIResult r = new APIResult();
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             // A new client on each call; the handlers below are attached to this client only.
             _mqttClient = factory.CreateMqttClient();
             // Process the received message
             _mqttClient.ApplicationMessageReceivedAsync += e =>
             {
-                var message = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+                var message = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
                 MQTT_MessageReceive(e.ApplicationMessage.Topic, message);
                 return Task.CompletedTask;
             };
@@ -68,8 +67,7 @@ namespace Us.Core.Ext.MQTT
             // Clean session means the broker keeps no subscriptions across connections, which is
             // why the disconnect handler resubscribes from topicauto. KeepAlivePeriod is read as
             // seconds, so 30 gives a 30-second keep-alive.
-            var optionsBuilder = new MqttClientOptionsBuilder()
-                .WithTcpServer(ConnectionConfig.HostName, ConnectionConfig.Port)
+            var optionsBuilder = WithServer(new MqttClientOptionsBuilder())
                 .WithCredentials(ConnectionConfig.UserName, ConnectionConfig.Password)
                 .WithClientId(ConnectionConfig.ClientId)
                 .WithProtocolVersion(MQTTnet.Formatter.MqttProtocolVersion.V311)
@@ -143,6 +141,14 @@ namespace Us.Core.Ext.MQTT
             MQTT_Log(r.msg, null, LogType.LogInfo);
 
             return r;
+        }
+
+        /// <summary>
+        /// The server part of the options: TCP here; KWebMqttTools connects over WebSocket instead.
+        /// </summary>
+        protected virtual MqttClientOptionsBuilder WithServer(MqttClientOptionsBuilder builder)
+        {
+            return builder.WithTcpServer(ConnectionConfig.HostName, ConnectionConfig.Port);
         }
 
         /// <summary>
