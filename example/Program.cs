@@ -60,6 +60,8 @@ await watcher.SubscribeAsync(KServerOnlineTools.CreateDefaultConn().topic_status
 var para = new MQTTWebOnlinePara() { waittime = 1, prolongedtime = 1, dateformat = "yyyyMMdd", name = "example", version = "1.0", WebSocketURL = wsUrl };
 KServerOnlineTools.KServerOnlineIn(para);
 Console.WriteLine("report arrived: " + await arrived.WaitAsync(TimeSpan.FromSeconds(20)));
+// The next report starts once the first one has ended and the new date format gives a new date.
+for (int i = 0; i < 20 && KServerOnlineRunTools.isRunConn; i++) await Task.Delay(500);
 KServerOnlineTools.KServerOnlineIn(new MQTTWebOnlinePara() { waittime = 1, prolongedtime = 1, dateformat = "yyyyMMddHHmm", name = "example2", version = "1.1", WebSocketURL = wsUrl });
-Console.WriteLine("second call handed new parameters to the running loop");
+Console.WriteLine("second report arrived: " + await arrived.WaitAsync(TimeSpan.FromSeconds(20)));
 await watcher.StopWebServer();
