@@ -46,8 +46,8 @@ namespace Us.Core.Ext.MQTT
         /// </summary>
         string _queuename = "";
         /// <summary>
-        /// Shared result of Start and MQTT_Conn; MQTT_Conn writes it only on failure, so a
-        /// successful call returns it as it stands.
+        /// Shared result of Start and MQTT_Conn; MQTT_Conn sets a fresh one when it connects and
+        /// writes the failure code into it when an attempt fails.
         /// </summary>
         private APIResult r = new APIResult();
 
@@ -131,6 +131,7 @@ namespace Us.Core.Ext.MQTT
                 MQTT_Exchange();
 
                 MQTT_Log(Us.Core.FrameWork.Resources.KRF_Ext.Ext_MQTTConnectionSuccess, LogType.LogSuccess);
+                r = new APIResult();
             }
             catch (Exception ex)
             {
@@ -139,9 +140,10 @@ namespace Us.Core.Ext.MQTT
                 r.msg = msg;
                 r.data = ex;
                 r.result = -2;
-                // isFirst true skips the retry. With the default false, each failure waits one
-                // second in MQTT_System_ReConn and calls MQTT_Conn again. This can repeat, nesting
-                // one call per failed attempt, until a connection succeeds.
+                // A connection that opened before the failure is aborted, so a retry doesn't leak it.
+                connection?.Abort();
+                // isFirst true skips the retry. With the default false, MQTT_System_ReConn retries
+                // once a second until a connection succeeds.
                 if (!isFirst)
                 {
                     MQTT_System_ReConn();
@@ -369,11 +371,13 @@ namespace Us.Core.Ext.MQTT
 
         private void MQTT_System_ReConn()
         {
-            // Fixed one-second pause before each attempt; MQTT_Conn is called with isFirst false,
-            // so its own failures come back here.
-            Thread.Sleep(1000);
-            MQTT_Log(Us.Core.FrameWork.Resources.KRF_Ext.Ext_MQTTReconnecting, LogType.LogInfo);
-            MQTT_Conn();
+            // Fixed one-second pause before each attempt; MQTT_Conn is called with isFirst true,
+            // so its failures come back to this loop rather than nesting another call.
+            do
+            {
+                Thread.Sleep(1000);
+                MQTT_Log(Us.Core.FrameWork.Resources.KRF_Ext.Ext_MQTTReconnecting, LogType.LogInfo);
+            } while (MQTT_Conn(true).result != 0);
 
         }
 

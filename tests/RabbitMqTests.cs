@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using RabbitMQ.Client;
 using Us.Core.Ext.MQTT;
 using Us.Core.FrameWork.Utils;
 using Us.Standard.UsTools;
@@ -55,13 +57,27 @@ public class RabbitMqTests
     }
 
     [Fact]
+    public void StartReportsSuccessWhenARetryConnects()
+    {
+        // Another connection holds the exclusive dated queue, so the first attempt fails.
+        var holder = new ConnectionFactory() { HostName = "127.0.0.1" }.CreateConnection();
+        holder.CreateModel().QueueDeclare("test.locked_" + UsKDateTools.UsExportStringDate(), false, true, true, null);
+        var start = Task.Run(() => Start("test.locked"));
+        Thread.Sleep(1500);
+        holder.Close();
+        Assert.True(start.Wait(TimeSpan.FromSeconds(15)), "Start did not return");
+    }
+
+    [Fact]
     public void PublishOnClosedChannelReconnectsAndSendsAgain()
     {
         var tools = Start("test.retry");
         // The broker closes the channel after a publish to an exchange that does not exist.
         tools.MQTT_Publish("test.retry.a", "lost", "test.no.such.exchange");
         Thread.Sleep(500);
-        Assert.Equal(0, tools.MQTT_Publish("test.retry.a", "again").result);
+        var again = Task.Run(() => tools.MQTT_Publish("test.retry.a", "again"));
+        Assert.True(again.Wait(TimeSpan.FromSeconds(15)), "publish did not return");
+        Assert.Equal(0, again.Result.result);
         AssertReceived("test.retry.a", "again");
     }
 
