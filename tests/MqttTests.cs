@@ -29,9 +29,9 @@ public class MqttTests
         return client;
     }
 
-    private void AssertReceived(string topic, string body, int seconds = 10)
+    private void AssertReceived(string topic, string body)
     {
-        Assert.True(received.TryTake(out var e, TimeSpan.FromSeconds(seconds)), "nothing received");
+        Assert.True(received.TryTake(out var e, TimeSpan.FromSeconds(10)), "nothing received");
         Assert.Equal((topic, body), (e.topic, e.body));
     }
 
