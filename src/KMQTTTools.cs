@@ -8,7 +8,6 @@
  * blocking, unblocking and callback errors go to OnKErrorEvent and the error log, and a shutdown
  * that the broker or the network causes also triggers a reconnect.
  */
-using MQTTnet;
 using System;
 using RabbitMQ.Client;
 using System.Reflection;
@@ -135,7 +134,7 @@ namespace Us.Core.Ext.MQTT
             }
             catch (Exception ex)
             {
-                string msg = MethodBase.GetCurrentMethod().Name + "," + ex.Message.ToString();
+                string msg = MethodBase.GetCurrentMethod().Name + "," + ex.Message;
                 MQTT_Log(msg, LogType.LogInfo);
                 r.msg = msg;
                 r.data = ex;
@@ -179,7 +178,7 @@ namespace Us.Core.Ext.MQTT
             }
             catch (Exception exE)
             {
-                MQTT_Log(MethodBase.GetCurrentMethod().Name + "," + exE.Message.ToString(), LogType.LogInfo);
+                MQTT_Log(MethodBase.GetCurrentMethod().Name + "," + exE.Message, LogType.LogInfo);
             }
 
             try
@@ -191,7 +190,7 @@ namespace Us.Core.Ext.MQTT
             }
             catch (Exception exE)
             {
-                MQTT_Log(MethodBase.GetCurrentMethod().Name + "," + exE.Message.ToString(), LogType.LogInfo);
+                MQTT_Log(MethodBase.GetCurrentMethod().Name + "," + exE.Message, LogType.LogInfo);
             }
 
             MQTT_QueueBind();
@@ -217,7 +216,7 @@ namespace Us.Core.Ext.MQTT
                 }
                 catch (Exception exE)
                 {
-                    MQTT_Log(MethodBase.GetCurrentMethod().Name + "," + exE.Message.ToString(), LogType.LogInfo);
+                    MQTT_Log(MethodBase.GetCurrentMethod().Name + "," + exE.Message, LogType.LogInfo);
                 }
 
 
@@ -298,7 +297,7 @@ namespace Us.Core.Ext.MQTT
                 // Any failure, including a channel that is still null before the first connection,
                 // becomes result -1. Success returns the new APIResult untouched, which
                 // MQTT_Publish compares against 0.
-                string msg = MethodBase.GetCurrentMethod().Name + "," + ex.Message.ToString();
+                string msg = MethodBase.GetCurrentMethod().Name + "," + ex.Message;
                 MQTT_Log(msg, LogType.LogInfo);
                 r.result = -1;
                 r.msg = msg;
