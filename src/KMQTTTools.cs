@@ -160,15 +160,14 @@ namespace Us.Core.Ext.MQTT
             // after that string changes declares and binds a new queue rather than the previous
             // one.
             _queuename = _config.mqtt_key.MQueuesName + "_" + UsKDateTools.UsExportStringDate();
-            Us.Core.FrameWork.Utils.MQTTConfigItem config = this._config;
             Us.Core.FrameWork.Utils.MQTTExchange exchange = new MQTTExchange()
             {
-                autodelete = config.config.AutoDelete,
-                durable = config.config.Durable,
-                exchangename = config.config.ExchangeName,
-                exchangetype = config.config.ExchangeType,
+                autodelete = _config.config.AutoDelete,
+                durable = _config.config.Durable,
+                exchangename = _config.config.ExchangeName,
+                exchangetype = _config.config.ExchangeType,
             };
-            exchangename = config.config.ExchangeName;
+            exchangename = _config.config.ExchangeName;
             // Declare failures are only logged, and setup carries on to the queue and binding
             // steps.
             try
