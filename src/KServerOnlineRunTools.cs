@@ -159,7 +159,7 @@ namespace Us.Core.Ext.MQTT
                 // Random pause between the two bounds, in milliseconds, before any network work.
                 System.Threading.Thread.Sleep(UsKGUIDTools.UsGetRandomV2(1000, 10000));
 
-                KWebMqttTools r2w = new KWebMqttTools();
+                KWebMqttTools webMqtt = new KWebMqttTools();
 
                 string dtype = para.dtype;
                 // An empty device type falls back to ckiop.
@@ -215,27 +215,27 @@ namespace Us.Core.Ext.MQTT
                     _con.WebSocketURL = para.WebSocketURL;
                 }
 
-                r2w.SetConfig(_con);
+                webMqtt.SetConfig(_con);
 
                 //开启当前的MQTT通讯服务 - 异步接受消息
-                r2w.OnKReveiveEvent += delegate (object topic, OnKWebReveiveEventArgs message)
+                webMqtt.OnKReveiveEvent += delegate (object topic, OnKWebReveiveEventArgs message)
                 {
                 };
-                APIResult ret = await r2w.ConnWebServer();
+                APIResult ret = await webMqtt.ConnWebServer();
                 // Only a successful connect publishes the online status. Both branches and the
                 // catch clear isRunConn, so the next date change can report again.
                 if (ret.result == 0)
                 {
                     devrun.state = KWebMqttPara.KC_Device_State.online.ToString();
                     willpayload = UsKJSONTools.SerializeObjectV2(request, true);
-                    await r2w.PublishAsync(r2w._con.topic_status, willpayload);
+                    await webMqtt.PublishAsync(webMqtt._con.topic_status, willpayload);
 
 
-                    await r2w.SubscribeAsync(r2w._con.topic_receive + "." + devrun.fcode);
+                    await webMqtt.SubscribeAsync(webMqtt._con.topic_receive + "." + devrun.fcode);
                     // Keeps the connection open for prolongedtime seconds before a normal
                     // disconnect.
                     System.Threading.Thread.Sleep(1000 * para.prolongedtime);
-                    await r2w.StopWebServer();
+                    await webMqtt.StopWebServer();
                     isRunConn = false;
                 }
                 else
